@@ -19,7 +19,7 @@ namespace Cosmoteer.Server
 {
     static class ServerMetrics
     {
-        const string ERROR_REPORT_URL = "https://reports.example/error_report.php";
+        static readonly string ERROR_REPORT_URL = Environment.GetEnvironmentVariable("ERROR_REPORT_URL") ?? "https://reports.example/error_report.php";
         const string MIXPANEL_TOKEN = "YOUR_MIXPANEL_TOKEN";
 
         static readonly IMixpanelClient _mixpanel;

@@ -161,6 +161,7 @@ namespace Cosmoteer.Server
             _clientsByConnection.Add(e.Connection.TargetID, client);
 
             e.Accept(null);
+            ServerMetrics.OnClientConnected(client.MachineID.ToString());
 
             if (ServerLog.IsLogConnections)
                 ServerLog.Log($"[Connected] {e.Connection.TargetEndPoint} / {client.MachineID} -> {routingID}");
