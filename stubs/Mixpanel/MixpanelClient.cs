@@ -44,7 +44,9 @@ namespace Mixpanel
             var all = new Dictionary<string, object>();
             foreach (var source in new[] { _superProperties, properties })
             {
-                foreach (var property in source?.GetType().GetProperties() ?? Array.Empty<System.Reflection.PropertyInfo>())
+                if (source == null)
+                    continue;
+                foreach (var property in source.GetType().GetProperties())
                     all[property.Name] = property.GetValue(source);
             }
             all["token"] = _token;
