@@ -144,7 +144,7 @@ namespace Cosmoteer.Server
                            {
                                do { HandleCommand(Console.ReadLine()); }
                                while (!_exitter.Task.IsCompleted);
-                           })
+                           }) { IsBackground = true }
                 .Start();
         }
 
@@ -159,7 +159,7 @@ namespace Cosmoteer.Server
             switch (cmd)
             {
                 case "shutdown":
-                    _exitter.SetResult(null);
+                    _exitter.TrySetResult(null);
                     break;
                 case "stats":
                     _server.PrintStats();
@@ -184,8 +184,8 @@ namespace Cosmoteer.Server
 
         /// <summary>
         /// Connects to the loopback port of an instance started with --attachable. One thread
-        /// echoes every character the server writes, while this thread sends each typed line until
-        /// "detach" is entered or a write fails.
+        /// echoes every character the server writes until it closes the connection, while this
+        /// thread sends each typed line until "detach" is entered, input ends or a write fails.
         /// </summary>
         static void AttachToServer()
         {
@@ -204,8 +204,9 @@ namespace Cosmoteer.Server
                                    // Any exception, such as the one raised when detach closes the
                                    // socket, silently ends this echo thread.
                                    var reader = new StreamReader(stream);
-                                   while (true)
-                                       Console.Write((char)reader.Read());
+                                   int c;
+                                   while ((c = reader.Read()) != -1)
+                                       Console.Write((char)c);
                                }
                                catch { }
                            })
@@ -215,8 +216,8 @@ namespace Cosmoteer.Server
             while (true)
             {
                 var msg = Console.ReadLine();
-                msg = msg.Trim().ToLowerInvariant();
-                if (msg == "detach")
+                msg = msg?.Trim().ToLowerInvariant();
+                if (msg == null || msg == "detach")
                 {
                     s.Close();
                     break;
@@ -272,12 +273,13 @@ namespace Cosmoteer.Server
                                        stream.ForceException();
                                    }
                                    catch { stream.ForceException(); }
-                               })
+                               }) { IsBackground = true }
                     .Start();
 
                 // Resumes only after reading ends or a read, write or flush fails, and then
-                // restores the local console.
+                // closes the connection and restores the local console.
                 await stream.UntilException();
+                s.Close();
                 Console.SetOut(oldOut);
                 Console.WriteLine("Detached!");
                 listener.Start();

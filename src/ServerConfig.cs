@@ -26,7 +26,7 @@ namespace Cosmoteer.Server
             var args = Environment.GetCommandLineArgs();
             var idx = Algorithms.IndexOf(args, option);
             // The value is the argument after the option; for example, "--port 35873" gives "35873".
-            if (idx >= 0) return args[idx + 1];
+            if (idx >= 0 && idx + 1 < args.Length) return args[idx + 1];
             return null;
         }
 

@@ -35,7 +35,7 @@ namespace Cosmoteer.Server
             var args = Environment.GetCommandLineArgs();
             var idx = Algorithms.IndexOf(args, "--metrics");
             // The name is the argument after --metrics; for example, "--metrics eu1" gives "eu1".
-            if (idx >= 0) return args[idx + 1];
+            if (idx >= 0 && idx + 1 < args.Length) return args[idx + 1];
             return null;
         }
 

@@ -135,6 +135,8 @@ namespace Cosmoteer.Server
             }
 
             // A ban matches either the sender's IP address or the machine ID given in the request.
+            lock (_bannedIPs)
+            lock (_bannedMachines)
             if (_bannedIPs.Contains(e.Message.SenderIPEP.Address) || _bannedMachines.Contains(req.MachineID))
             {
                 _Deny(ServerJoinDenyReason.Banned);
@@ -328,8 +330,10 @@ namespace Cosmoteer.Server
                 foreach (var con in _mes.RemoteConnections)
                 {
                     // Each line shows the endpoint, the routing ID in quotes, and the messenger's
-                    // connection ID.
-                    var routing = _clientsByConnection[con.TargetID].ID;
+                    // connection ID; connections without a client entry are skipped.
+                    if (!_clientsByConnection.TryGetValue(con.TargetID, out var client))
+                        continue;
+                    var routing = client.ID;
                     Console.WriteLine($"{con.TargetEndPoint} \"{routing}\" ({con.TargetID})");
                 }
             }

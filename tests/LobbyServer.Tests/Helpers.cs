@@ -89,6 +89,8 @@ namespace Cosmoteer.Server.Tests
 
         public void Send(string line) => _process.StandardInput.WriteLine(line);
 
+        public void CloseInput() => _process.StandardInput.Close();
+
         /// <summary>
         /// Waits until the output holds the text count times, and returns the output.
         /// </summary>

@@ -36,7 +36,8 @@ namespace Cosmoteer.Server.Tests
         public void ConsoleCommandsRunUntilShutdown()
         {
             var port = FreePort();
-            using (var server = new ServerProcess($"--port {port} --maxplayers 7"))
+            // --metrics with no name after it, as the last argument, leaves metrics off.
+            using (var server = new ServerProcess($"--port {port} --maxplayers 7 --metrics"))
             {
                 var output = server.WaitFor("Admin commands:");
                 Assert.Contains($"Starting server on UDP port {port}...", output);
@@ -75,21 +76,25 @@ namespace Cosmoteer.Server.Tests
                     attacher.WaitFor("detach - Detaches from the server.");
                     attacher.Send("stats");
                     attacher.WaitFor("players connected.");
-                    attacher.Send("detach");
+                    // The end of its input detaches it.
+                    attacher.CloseInput();
                     Assert.Equal(0, attacher.WaitForExit());
+                    Assert.Contains("Detached!", attacher.Output);
                 }
                 server.WaitFor("Detached!");
 
-                // The server takes the next attacher, and a shutdown through it stops the server.
+                // The server takes the next attacher, and a shutdown through it stops the server
+                // while it is still attached; it then detaches from the closed connection.
                 using (var attacher = new ServerProcess($"--attach --attachport {attachPort}"))
                 {
                     attacher.WaitFor("detach - Detaches from the server.");
                     attacher.Send("shutdown");
                     attacher.WaitFor("Goodbye!");
+                    Assert.Equal(0, server.WaitForExit());
                     attacher.Send("detach");
                     Assert.Equal(0, attacher.WaitForExit());
+                    Assert.DoesNotContain("\uffff", attacher.Output);
                 }
-                Assert.Equal(0, server.WaitForExit());
                 Assert.DoesNotContain("Admin commands:", server.Output);
             }
         }
