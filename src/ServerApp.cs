@@ -92,13 +92,13 @@ namespace Cosmoteer.Server
         {
             Console.WriteLine("Optional command-line parameters:");
 
-            Console.WriteLine($"--port XXXXX\n\tThe UDP port on which the server will listen for game clients to connect. (Default is {35872}.)");
+            Console.WriteLine($"--port XXXXX\n\tThe UDP port on which the server will listen for game clients to connect. (Default is {ServerConfig.DEFAULT_PORT}.)");
 
             Console.WriteLine("--log-connections\n\tWrites connect/disconnect logs to the console.");
 
             Console.WriteLine("--log-packets\n\tWrites information about every forwarded packet to the console. This will greatly slow down the server.");
 
-            Console.WriteLine($"--maxplayers XXX\n\tThe maximum number of players that can be connected to the server at the same time. (Default is {100}.)");
+            Console.WriteLine($"--maxplayers XXX\n\tThe maximum number of players that can be connected to the server at the same time. (Default is {ServerConfig.DEFAULT_MAX_PLAYERS}.)");
 
             Console.WriteLine("--password XXXXX\n\tThe password that must be used to join the server.");
 
@@ -108,7 +108,7 @@ namespace Cosmoteer.Server
 
             Console.WriteLine("--attach\n\tAttaches to a running server on localhost that was started with the --attachable argument.");
 
-            Console.WriteLine($"--attachport XXXXX\n\tThe TCP port to use when attaching to a running server. (Default is {35872}.)");
+            Console.WriteLine($"--attachport XXXXX\n\tThe TCP port to use when attaching to a running server. (Default is {ServerConfig.DEFAULT_ATTACH_PORT}.)");
 
             Console.WriteLine("--nostdin\n\tDoes not read from standard input on the command line. This can save CPU when running as a daemon process.");
         }

@@ -9,8 +9,12 @@ namespace Cosmoteer.Server
 {
     static class ServerConfig
     {
-        public static int Port { get; } = GetInt("--port", 35872);
-        public static int MaxPlayers { get; } = GetInt("--maxplayers", 100);
+        public const int DEFAULT_PORT = 35872;
+        public const int DEFAULT_MAX_PLAYERS = 100;
+        public const int DEFAULT_ATTACH_PORT = 35872;
+
+        public static int Port { get; } = GetInt("--port", DEFAULT_PORT);
+        public static int MaxPlayers { get; } = GetInt("--maxplayers", DEFAULT_MAX_PLAYERS);
         /// <summary>
         /// A client that has no password sends "", so with no --password every client matches.
         /// </summary>
@@ -19,7 +23,7 @@ namespace Cosmoteer.Server
         /// Kept as given, and null without --banlist; VirtualLanServer parses it as an absolute URI.
         /// </summary>
         public static string Banlist { get; } = GetString("--banlist");
-        public static int AttachPort { get; } = GetInt("--attachport", 35872);
+        public static int AttachPort { get; } = GetInt("--attachport", DEFAULT_ATTACH_PORT);
 
         static string GetString(string option)
         {

@@ -295,7 +295,7 @@ namespace Cosmoteer.Server
                     if (ServerConfig.Banlist != null && _mes.ClockTime > _lastBanlistReload + BANLIST_RELOAD_INTERVAL)
                         ReloadBanlistFile();
                 }
-                Thread.Sleep(1);
+                Thread.Sleep(INTERVAL_MS);
             }
 
             // After the loop ends, messages are pumped until the messenger finishes shutting down,
