@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Threading;
 using Halfling.Network;
 using Halfling.Platforms;
@@ -277,8 +276,7 @@ namespace Cosmoteer.Server
             if (inStream.Length - inStream.Position < sizeof(uint))
                 return;
 
-            var flags = (ClientFlags)reader.ReadUInt32();
-            client.Flags = flags;
+            client.Flags = (ClientFlags)reader.ReadUInt32();
         }
 
         void LobbyThread()
@@ -333,8 +331,7 @@ namespace Cosmoteer.Server
                     // connection ID; connections without a client entry are skipped.
                     if (!_clientsByConnection.TryGetValue(con.TargetID, out var client))
                         continue;
-                    var routing = client.ID;
-                    Console.WriteLine($"{con.TargetEndPoint} \"{routing}\" ({con.TargetID})");
+                    Console.WriteLine($"{con.TargetEndPoint} \"{client.ID}\" ({con.TargetID})");
                 }
             }
         }
