@@ -142,8 +142,8 @@ namespace Cosmoteer.Server
                         var response = client.PostAsync(ERROR_REPORT_URL, content).Result;
                         if (response.IsSuccessStatusCode)
                         {
-                            string cslResult = response.Content.ReadAsStringAsync().Result;
-                            Console.Error.WriteLine(cslResult);
+                            string responseText = response.Content.ReadAsStringAsync().Result;
+                            Console.Error.WriteLine(responseText);
                         }
                         else
                         {
